@@ -15,14 +15,6 @@ public unsafe class ModuleTests
         }
     }
 
-    private static MessageSprocketContext* NewContext()
-    {
-        var context = (MessageSprocketContext*)Module.@new((uint)sizeof(MessageSprocketContext));
-        *context = new MessageSprocketContext { bEndSprocket = 1, iState = 2, sHttpHandle = Dup("http"), sTemplate = Dup("template"),
-            hEventToWakeWorkThread = Module.CreateEventA(null, 0, 0, null) };
-        return context;
-    }
-
     [Fact]
     public void CRuntimeStartsOnceAndEndsOnceAfterIt()
     {
@@ -42,7 +34,9 @@ public unsafe class ModuleTests
     [Fact]
     public void GetStateStopAndDispose()
     {
-        var context = NewContext();
+        var context = (MessageSprocketContext*)Module.@new((uint)sizeof(MessageSprocketContext));
+        *context = new MessageSprocketContext { bEndSprocket = 1, iState = 2, sHttpHandle = Dup("http"), sTemplate = Dup("template"),
+            hEventToWakeWorkThread = Module.CreateEventA(null, 0, 0, null) };
         void* wakeEvent = context->hEventToWakeWorkThread;
         Assert.Equal(2, Module.SprocketGetState(context));
         Assert.Equal(258u, Module.MsgWaitForMultipleObjects(1, &wakeEvent, 0, 0, 0));
