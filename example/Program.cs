@@ -35,7 +35,7 @@ internal static unsafe class Program
         context->sTemplate = Dup(args[1]);
         context->hEventToWakeWorkThread = Module.CreateEventA(null, 0, 0, null);
         context->iState = 1;
-        context->bEndSprocket = 1;
+        context->bEndSprocket = 0;
         void* wakeEvent = context->hEventToWakeWorkThread;
         Log($"SprocketGetState: {Module.SprocketGetState(context)}");
         Log($"SprocketStop: {Module.SprocketStop(context)}");

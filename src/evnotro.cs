@@ -88,9 +88,9 @@ internal unsafe partial class Module
     {
         MessageSprocketContext *context = ( MessageSprocketContext *)(contextHandle);
         int result;
-        // bEndSprocket is cleared and iState set before the event is signalled, so the worker
+        // bEndSprocket and iState are set before the event is signalled, so the worker
         // woken by SetEvent already sees the stop request.
-        context->bEndSprocket = 0;
+        context->bEndSprocket = 1;
         context->iState = 5;
         // Only the event is signalled here; nothing waits for the worker to finish, so the context
         // must stay allocated until the worker has stopped.

@@ -35,13 +35,13 @@ public unsafe class ModuleTests
     public void GetStateStopAndDispose()
     {
         var context = (MessageSprocketContext*)Module.@new((uint)sizeof(MessageSprocketContext));
-        *context = new MessageSprocketContext { bEndSprocket = 1, iState = 2, sHttpHandle = Dup("http"), sTemplate = Dup("template"),
+        *context = new MessageSprocketContext { bEndSprocket = 0, iState = 2, sHttpHandle = Dup("http"), sTemplate = Dup("template"),
             hEventToWakeWorkThread = Module.CreateEventA(null, 0, 0, null) };
         void* wakeEvent = context->hEventToWakeWorkThread;
         Assert.Equal(2, Module.SprocketGetState(context));
         Assert.Equal(258u, Module.MsgWaitForMultipleObjects(1, &wakeEvent, 0, 0, 0));
         Assert.Equal(5, Module.SprocketStop(context));
-        Assert.Equal(0, context->bEndSprocket);
+        Assert.Equal(1, context->bEndSprocket);
         Assert.Equal(0u, Module.MsgWaitForMultipleObjects(1, &wakeEvent, 0, 0, 0));
         Assert.Equal(0, Module.SprocketDisposeContext(context));
     }
