@@ -78,16 +78,13 @@ internal unsafe partial class Module
     /// </summary>
     public static unsafe int _tcscmp(sbyte* p0, sbyte* p1)
     {
-        int result;
-        result = _mbscmp(((Byte*)(p0)), ((Byte*)(p1)));
-        return result;
+        return _mbscmp(((Byte*)(p0)), ((Byte*)(p1)));
     }
 
 
     public static unsafe int SprocketStop( void *  contextHandle)
     {
         MessageSprocketContext *context = ( MessageSprocketContext *)(contextHandle);
-        int result;
         // bEndSprocket and iState are set before the event is signalled, so the worker
         // woken by SetEvent already sees the stop request.
         context->bEndSprocket = 1;
@@ -97,8 +94,7 @@ internal unsafe partial class Module
         SetEvent(context->hEventToWakeWorkThread);
         // The state is read back after signalling, so it can differ from 5 if the woken worker
         // changes iState first.
-        result = context->iState;
-        return result;
+        return context->iState;
     }
 
 
@@ -109,9 +105,7 @@ internal unsafe partial class Module
     public static unsafe int SprocketGetState( void *  contextHandle)
     {
         MessageSprocketContext *context = ( MessageSprocketContext *)(contextHandle);
-        int result;
-        result = context->iState;
-        return result;
+        return context->iState;
     }
 
 
@@ -120,15 +114,13 @@ internal unsafe partial class Module
         // contextHandle must not be null, and the worker must be done with it: both strings and
         // then the context itself are freed with no checks.
         MessageSprocketContext *context = (MessageSprocketContext *)(contextHandle);
-        int result;
         // The strings go back to the C runtime allocator with free, while the context goes through
         // delete; each must match how it was allocated.
         free((void *)(context->sHttpHandle));
         free((void *)(context->sTemplate));
         // After this the handle dangles, and any later call with it reads freed memory.
         delete((void *)(context));
-        result = 0;
-        return result;
+        return 0;
     }
 
 
