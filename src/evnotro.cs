@@ -76,9 +76,9 @@ internal unsafe partial class Module
     /// _tcscmp goes to the multibyte compare _mbscmp, so both arguments must be null-terminated
     /// byte strings.
     /// </summary>
-    public static unsafe int _tcscmp(sbyte* p0, sbyte* p1)
+    public static unsafe int _tcscmp(sbyte* string1, sbyte* string2)
     {
-        return _mbscmp(((Byte*)(p0)), ((Byte*)(p1)));
+        return _mbscmp((Byte*)string1, (Byte*)string2);
     }
 
 
